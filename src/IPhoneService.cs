@@ -114,9 +114,9 @@ public class IPhoneService : IDisposable
                     catch (Exception ex) { Log.Write("device", "Connect failed", ex); SafeDisconnect(d); }
                 }
             }
-            // If Apple devices were seen but none would connect, the result is DeviceLocked, on
+            // If Apple devices were seen but none would connect, the result is FoundButFailed, on
             // the assumption that the device is refusing the session.
-            if (chosen == null) return candidates.Count > 0 ? ConnectResult.DeviceLocked : ConnectResult.NoDevice;
+            if (chosen == null) return candidates.Count > 0 ? ConnectResult.FoundButFailed : ConnectResult.NoDevice;
             _dev = chosen;
             // The preference applies to one connect only and is cleared once it has been used.
             this.PreferredDeviceId = null;
@@ -559,4 +559,25 @@ public class IPhoneService : IDisposable
     private static string FirstNonEmpty(params string[] values) => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? "";
 
     public void Dispose() => Disconnect();
+}
+
+public enum ConnectResult { NoDevice, FoundButFailed, Connected }
+
+/// <summary>One photo or video on the device, as the scan found it and the cache stores it.</summary>
+public record DeviceMediaFile(string Path, string Name, ulong Size, DateTime Date, bool IsVideo);
+
+/// <summary>An Apple device that WPD can see, for the dashboard's device list.</summary>
+public record AvailableDevice(string Id, string Name);
+
+/// <summary>What the device says about itself. Strings are never null; an unknown value is "".</summary>
+public class DeviceIdentity
+{
+    public string Name { get; set; } = "";
+    public string Model { get; set; } = "";
+    public string Manufacturer { get; set; } = "";
+    public string FirmwareVersion { get; set; } = "";
+    public string Serial { get; set; } = "";
+    public int? BatteryPercent { get; set; }
+    public ulong StorageTotal { get; set; }
+    public ulong StorageFree { get; set; }
 }

@@ -4,7 +4,7 @@ namespace Transfero;
 
 public static class LibraryCache
 {
-    private static string Root   => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Transfero");
+    internal static string Root  => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Transfero");
     private static string DeviceDir(string deviceKey) => Path.Combine(Root, Hash(deviceKey));
     private static string LibraryFile(string deviceKey) => Path.Combine(DeviceDir(deviceKey), "library.json");
     /// <summary>

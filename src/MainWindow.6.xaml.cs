@@ -258,7 +258,6 @@ namespace Transfero
         }
     }
 
-    public enum ConnectResult { NoDevice, FoundButFailed, Connected }
     /// <summary>Kind of toast.</summary>
     public enum ToastKind { Info, Success, Warning, Error }
 }
