@@ -6,7 +6,7 @@ namespace Transfero;
 /// Owns the single MTP handle to one device. Every access to the handle goes through the one-slot
 /// gate, so device calls from different threads never overlap.
 /// </summary>
-public class IPhoneService : IDisposable
+public partial class IPhoneService : IDisposable
 {
     private readonly SemaphoreSlim _gate = new SemaphoreSlim(1, 1);
     private MediaDevice? _dev;

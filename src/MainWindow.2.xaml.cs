@@ -454,7 +454,7 @@ public partial class MainWindow : Window
         PreviewZoomHost.ReleaseMouseCapture();
     }
 
-    private static byte[] ToJpeg(byte[] source, int quality = 92)
+    internal static byte[] ToJpeg(byte[] source, int quality = 92)
     {
         using ImageMagick.MagickImage img = new(source);
         // The output is re-encoded, so orientation is applied to the pixels here. A decoder that
@@ -465,7 +465,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Lossless conversion to PNG.</summary>
-    private static byte[] ToPng(byte[] source)
+    internal static byte[] ToPng(byte[] source)
     {
         using ImageMagick.MagickImage img = new(source);
         img.AutoOrient();
@@ -564,7 +564,7 @@ public partial class MainWindow : Window
             PreviewStatus.Text = "";
             Process.Start(new ProcessStartInfo(tmp) { UseShellExecute = true });
             // The downloaded temp file is also reused to build a thumbnail for the video.
-            _ = GenerateVideoThumbAsync(item, tmp);
+            _ = ProbeVideoAsync(tmp, item);
         }
         catch (Exception ex)
         {
