@@ -117,6 +117,7 @@ namespace Transfero
 
             ShowExportStep(ExportProgressPanel);
             ExportProgress.Value = 0;
+            ExportProgress.Maximum = targets.Count;
             ExportCountText.Text = $"0 / {targets.Count:N0}";
             ExportStatus.Text = Loc.T("preview.loading");
             ExportDetailText.Text = "";
@@ -134,7 +135,7 @@ namespace Transfero
                 if (ExportProgressPanel.Visibility != Visibility.Visible) return;    // export lancé des réglages : overlay masqué
                 ExportProgress.Value = p.i;
                 string lbl = p.label.Length > 46 ? p.label[..43] + "…" : p.label;
-                ExportStatus.Text = Loc.T("export.progress", lbl);
+                ExportStatus.Text = lbl;
                 ExportCountText.Text = $"{p.i} / {targets.Count:N0}";
                 TimeSpan el = sw.Elapsed;
                 // Estimate scales elapsed time by the bytes still left: after 10 s with 100 MB of
@@ -183,11 +184,12 @@ namespace Transfero
                                 // same base name sits in the same folder; the key format must
                                 // match the one built for photoBases.
                                 if (skipLive && it.IsVideo && photoBases.Contains(it.FolderPath + "|" + it.BaseName)) { skipped++; continue; }
-                                // Forced jpg or png wins; otherwise .heic becomes .jpg only when
-                                // format is not "orig", which with the choices above never
-                                // happens, so originals keep their extension.
-                                string ext = format == "jpg" ? ".jpg" : format == "png" ? ".png"
-                                    : it.Ext == ".heic" && format != "orig" ? ".jpg" : it.Ext;
+                                // A video keeps its own extension, since only photos are
+                                // converted. For a photo, forced jpg or png wins; otherwise .heic
+                                // becomes .jpg only when format is not "orig", which with the
+                                // choices above never happens, so originals keep their extension.
+                                string ext = it.IsVideo ? it.Extension : format == "jpg" ? ".jpg" : format == "png" ? ".png"
+                                    : it.Extension == ".heic" && format != "orig" ? ".jpg" : it.Extension;
                                 string path = null;
                                 if (!asZip)
                                 {
@@ -477,13 +479,17 @@ namespace Transfero
             // Default changes are copied into the export dialog only when no export is reading
             // those controls.
             if (!_exporting)
-            {
-                StructSingle.IsChecked = App.Settings.DefaultOrganize == "Single";
-                StructType.IsChecked = App.Settings.DefaultOrganize == "Type";
-                StructMonth.IsChecked = App.Settings.DefaultOrganize == "Month";
-                if (App.Settings.DefaultConvertHeic) FmtJpeg.IsChecked = true; else FmtOriginal.IsChecked = true;
-                SkipLiveCheck.IsChecked = App.Settings.DefaultSkipLive;
-            }
+                ApplyExportDefaults();
+        }
+
+        // Also run at start-up, so the export dialog opens on the saved defaults.
+        private void ApplyExportDefaults()
+        {
+            StructSingle.IsChecked = App.Settings.DefaultOrganize == "Single";
+            StructType.IsChecked = App.Settings.DefaultOrganize == "Type";
+            StructMonth.IsChecked = App.Settings.DefaultOrganize == "Month";
+            if (App.Settings.DefaultConvertHeic) FmtJpeg.IsChecked = true; else FmtOriginal.IsChecked = true;
+            SkipLiveCheck.IsChecked = App.Settings.DefaultSkipLive;
         }
 
         private void ChooseDefaultFolder_Click(object sender, RoutedEventArgs e)

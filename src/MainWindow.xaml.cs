@@ -418,7 +418,15 @@ namespace Transfero
             List<DeviceMediaFile> files;
             try
             {
-                files = await Task.Run(() => _svc.EnumerateMedia(onBatch));
+                // The scan runs off the UI thread, so its progress and batches are handed to the
+                // dispatcher; the count shows while the loading panel does.
+                files = await Task.Run(() => _svc.EnumerateMedia(
+                    n => Dispatcher.InvokeAsync(() =>
+                    {
+                        if (LoadingPanel.Visibility == Visibility.Visible) LoadingText.Text = Loc.T("loading.found", n.ToString("N0"));
+                    }),
+                    CancellationToken.None,
+                    onBatch == null ? null : batch => Dispatcher.InvokeAsync(() => onBatch(batch))));
             }
             catch (Exception ex)
             {
