@@ -167,21 +167,17 @@ public partial class MainWindow : Window
     /// <summary>Month sections of what is shown, with the filter bar and the empty state to match.</summary>
     private void RebuildGallery()
     {
+        static string ItemsText(int n) => n == 1 ? Loc.T("group.item") : Loc.T("group.items", n.ToString("N0"));
         var list = CurrentList();
         GalleryItems.ItemsSource = list
             .GroupBy(i => i.MonthLabel)
-            .Select(g =>
-            {
-                var items = g.ToList();
-                return new GallerySection(g.Key,
-                    items.Count == 1 ? Loc.T("group.item") : Loc.T("group.items", items.Count.ToString("N0")), items);
-            })
+            .Select(g => { var items = g.ToList(); return new GallerySection(g.Key, ItemsText(items.Count), items); })
             .ToList();
 
         var filters = new List<string>();
         if (_collection.Length > 0) filters.Add(CollectionDisplayName(_collection));
         if (_search.Length > 0) filters.Add($"“{_search}”");
-        if (filters.Count > 0) filters.Add(list.Count == 1 ? Loc.T("group.item") : Loc.T("group.items", list.Count.ToString("N0")));
+        if (filters.Count > 0) filters.Add(ItemsText(list.Count));
         FilterText.Text = string.Join("  ·  ", filters);
         FilterBar.Visibility = filters.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
 
