@@ -42,7 +42,7 @@ public partial class MainWindow : Window
     private string _search = "";
     private bool _exporting, _wasDisconnected, _demoMode, _busy, _settingsLoading;
     private DispatcherTimer? _chromeTimer, _rescanTimer, _thumbResumeTimer;
-    /// <summary>CurrentList results by ViewKey; cleared whenever the library or the language changes.</summary>
+    /// <summary>Each collection's list by ViewKey; cleared whenever the library or the language changes.</summary>
     private readonly Dictionary<string, List<MediaItem>> _listMemo = new();
     private readonly Queue<DateTime> _sessionDrops = new();
     private DateTime _unlockHintShown = DateTime.MinValue;
@@ -60,9 +60,7 @@ public partial class MainWindow : Window
 
     public double TileSize { get => (double)GetValue(TileSizeProperty); set => SetValue(TileSizeProperty, value); }
 
-    private string ViewKey =>
-        (FilterPhotosRadio.IsChecked == true ? "photos" : FilterVideosRadio.IsChecked == true ? "videos" : "all")
-        + "|" + _collection + "|" + _search;
+    private string ViewKey => _collection;
 
     public MainWindow()
     {
@@ -115,18 +113,29 @@ public partial class MainWindow : Window
     // ---------------- what is shown ----------------
 
     /// <summary>
-    /// The library narrowed by the All/Photos/Videos tab, the collection and the search, newest
-    /// first, memoised under ViewKey.
+    /// The library narrowed by the collection, memoised under ViewKey, then by the
+    /// All/Photos/Videos tab and the search, newest first.
     /// </summary>
     private List<MediaItem> CurrentList()
     {
-        string key = ViewKey;
-        if (_listMemo.TryGetValue(key, out var memo)) return memo;
+        if (!_listMemo.TryGetValue(ViewKey, out var collection))
+            _listMemo[ViewKey] = collection = CollectionItems().ToList();
 
-        IEnumerable<MediaItem> items = _all;
+        IEnumerable<MediaItem> items = collection;
         if (FilterPhotosRadio.IsChecked == true) items = items.Where(i => !i.IsVideo);
         else if (FilterVideosRadio.IsChecked == true) items = items.Where(i => i.IsVideo);
 
+        // The search matches the file name (and so its type), the month, or "photo"/"video".
+        if (_search.Length > 0)
+            items = items.Where(i => i.Name.Contains(_search, StringComparison.CurrentCultureIgnoreCase)
+                                     || i.MonthLabel.Contains(_search, StringComparison.CurrentCultureIgnoreCase)
+                                     || Loc.T(i.IsVideo ? "preview.video" : "preview.photo").Contains(_search, StringComparison.CurrentCultureIgnoreCase));
+        return items.ToList();
+    }
+
+    private IEnumerable<MediaItem> CollectionItems()
+    {
+        IEnumerable<MediaItem> items = _all;
         switch (_collection)
         {
             case "Favorites": items = items.Where(i => i.IsFavorite); break;
@@ -150,16 +159,7 @@ public partial class MainWindow : Window
                 }
                 break;
         }
-
-        // The search matches the file name (and so its type), the month, or "photo"/"video".
-        if (_search.Length > 0)
-            items = items.Where(i => i.Name.Contains(_search, StringComparison.CurrentCultureIgnoreCase)
-                                     || i.MonthLabel.Contains(_search, StringComparison.CurrentCultureIgnoreCase)
-                                     || Loc.T(i.IsVideo ? "preview.video" : "preview.photo").Contains(_search, StringComparison.CurrentCultureIgnoreCase));
-
-        var result = items.ToList();
-        _listMemo[key] = result;
-        return result;
+        return items;
     }
 
     private static string LiveKey(MediaItem i) => i.FolderPath + "|" + i.BaseName;
