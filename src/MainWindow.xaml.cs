@@ -351,6 +351,10 @@ namespace Transfero
                 (DateTime.Now - _lastCompleteScan) < TimeSpan.FromHours(24))
             {
                 DeviceSubText.Text = _countsText;
+                // The connect panel hid the header controls; bring them back as ApplyLibrary does.
+                SegmentBar.Visibility = SearchHost.Visibility = ExportBtn.Visibility = Visibility.Visible;
+                RebuildGallery();
+                UpdateSelectionUI();
                 EnsureViewNotEmpty();
                 ShowPanel(GalleryList);
                 // During session churn, uncached thumbnails are not forced now. They resume on a
@@ -365,11 +369,14 @@ namespace Transfero
             }
 
             // Load this device's saved favorites / user data — but only when it's
-            // a *different* device, so reconnects keep the in-memory state.
+            // a *different* device, so reconnects keep the in-memory state. The other
+            // device's items go too, so no thumbnail or selection carries over by path.
             if (_userDataKey != key)
             {
                 _userData = LibraryCache.LoadUserData(key);
                 _userDataKey = key;
+                _all = new();
+                _listMemo.Clear();
             }
 
             var cached = LibraryCache.Load(key);
