@@ -199,6 +199,12 @@ public partial class MainWindow : Window
     private void EnsureViewNotEmpty()
     {
         if (_all.Count == 0 || CurrentList().Count > 0) return;
+        ShowAllTab();
+    }
+
+    /// <summary>The All tab with no collection; checking the radio rebuilds, else it is rebuilt here.</summary>
+    private void ShowAllTab()
+    {
         _collection = "";
         if (FilterAllRadio.IsChecked != true) FilterAllRadio.IsChecked = true;   // → RebuildGallery
         else RebuildGallery();
@@ -243,8 +249,7 @@ public partial class MainWindow : Window
     {
         _collection = "";
         ClearSearch();
-        if (FilterAllRadio.IsChecked != true) FilterAllRadio.IsChecked = true;   // → RebuildGallery
-        else RebuildGallery();
+        ShowAllTab();
     }
 
     // ---------------- selection ----------------
