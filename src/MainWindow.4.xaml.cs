@@ -158,16 +158,13 @@ namespace Transfero
                     // would never match it.
                     HashSet<string> used = incremental ? null : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     ZipArchive zip = null;
-                    // The ZIP is built in memory and written to disk only in the finally below, so
-                    // the archive's central directory is complete before any byte reaches the
-                    // file.
-                    MemoryStream zipBuffer = null;
+                    // The ZIP is written straight to its file, one entry after another, so its
+                    // size is not bound by memory; the finally below writes the central directory.
                     try
                     {
                         if (asZip)
                         {
-                            zipBuffer = new MemoryStream();
-                            zip = new ZipArchive(zipBuffer, ZipArchiveMode.Create, leaveOpen: true);
+                            zip = new ZipArchive(File.Create(zipPath), ZipArchiveMode.Create);
                         }
                         for (int idx = 0; idx < targets.Count; idx++)
                         {
@@ -243,15 +240,9 @@ namespace Transfero
                     }
                     finally
                     {
-                        // Disposing the archive writes its index into the buffer, which leaveOpen
-                        // keeps alive for the copy to disk just after; this also runs on cancel,
-                        // so a partial ZIP is still saved.
+                        // Disposing the archive writes its index and closes the file; this also
+                        // runs on cancel, so a partial ZIP is still saved.
                         zip?.Dispose();                                // referme le ZIP (index écrit en fin de flux)
-                        if (zipBuffer != null)
-                        {
-                            using var fs = File.Create(zipPath);       // écrit le .zip depuis le tampon en mémoire
-                            zipBuffer.WriteTo(fs);
-                        }
                     }
                 }, ct);
 
