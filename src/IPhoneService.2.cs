@@ -7,11 +7,11 @@ namespace Transfero;
 public partial class IPhoneService
 {
     /// <summary>
-    /// Downloads one item into <paramref name="path"/>, or into one entry of <paramref name="zip"/>
-    /// named as StartExport_Click names files. For "jpg" and "png" a photo not already in that
-    /// format is converted; videos are always copied as they are. Returns null on success,
-    /// "Cancelled" on cancellation, else the error text. The caller reports the item counter and
-    /// the bytes once the item is settled, so nothing is reported here.
+    /// Downloads one item into <paramref name="path"/>, or with a <paramref name="zip"/> into the
+    /// entry of that name. For "jpg" and "png" a photo not already in that format is converted;
+    /// videos are always copied as they are. Returns null on success, "Cancelled" on cancellation,
+    /// else the error text. The caller reports the item counter and the bytes once the item is
+    /// settled, so nothing is reported here.
     /// </summary>
     public string? TryExportItem(MediaItem item, string format, string? path, CancellationToken ct, ZipArchive? zip,
         IProgress<(int i, string label, ulong bytes)> progress, ulong bytesDone, ulong totalBytes)
@@ -26,8 +26,7 @@ public partial class IPhoneService
                 : null;
             if (zip != null)
             {
-                string ext = photo && format != "orig" ? "." + format : item.Extension;
-                using Stream entry = zip.CreateEntry(item.BaseName + ext).Open();
+                using Stream entry = zip.CreateEntry(path!).Open();
                 if (convert != null) entry.Write(convert(DownloadBytes(item.DevicePath)));
                 else DownloadToStream(item.DevicePath, entry);
                 return null;

@@ -153,10 +153,11 @@ namespace Transfero
                 // catch blocks below still see how far it got before cancellation.
                 await Task.Run(() =>
                 {
-                    // Null in incremental mode on purpose: incremental must target the plain file
-                    // name so an earlier copy is found and compared, while renaming with "(1)"
-                    // would never match it.
-                    HashSet<string> used = incremental ? null : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    // Names are made unique within the run in incremental mode too: the first item
+                    // of a name keeps the plain name, so an earlier copy is still found and
+                    // compared, and a second item of that name gets "(1)" instead of overwriting
+                    // the first or being skipped as already there.
+                    HashSet<string> used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     ZipArchive zip = null;
                     // The ZIP is written straight to its file, one entry after another, so its
                     // size is not bound by memory; the finally below writes the central directory.
@@ -187,7 +188,9 @@ namespace Transfero
                                 // choices above never happens, so originals keep their extension.
                                 string ext = it.IsVideo ? it.Extension : format == "jpg" ? ".jpg" : format == "png" ? ".png"
                                     : it.Extension == ".heic" && format != "orig" ? ".jpg" : it.Extension;
-                                string path = null;
+                                // In ZIP mode path is the entry name, unique in the archive, that
+                                // TryExportItem writes.
+                                string path = asZip ? UniqueEntryName(used, it.BaseName + ext) : null;
                                 if (!asZip)
                                 {
                                     // Type sorting takes precedence over month sorting if both are
@@ -195,9 +198,7 @@ namespace Transfero
                                     // directly in root.
                                     string folder = Path.Combine(root, byType ? (it.IsVideo ? "Videos" : "Photos") : byMonth ? it.Date.ToString("yyyy-MM") : "");
                                     string fileName = it.BaseName + ext;
-                                    // In ZIP mode path stays null and the entry name is left to
-                                    // TryExportItem.
-                                    path = Path.Combine(folder, used != null ? UniqueEntryName(used, fileName) : fileName);
+                                    path = Path.Combine(folder, UniqueEntryName(used, fileName));
                                     Directory.CreateDirectory(folder);
                                 }
 
