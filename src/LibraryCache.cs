@@ -91,22 +91,31 @@ public static class LibraryCache
 
     // ── Favorites + albums ────────────────────────────────────────────────────
     private static string UserDataFile(string deviceKey) => Path.Combine(DeviceDir(deviceKey), "userdata.json");
+    /// <summary>
+    /// Keys whose user data file is there but could not be read at the last load. Saving over it
+    /// would lose the favourites and albums it holds, so it is left as it is.
+    /// </summary>
+    private static readonly HashSet<string> UnreadableUserData = new HashSet<string>();
 
     public static UserData LoadUserData(string deviceKey)
     {
         try
         {
             string f = UserDataFile(deviceKey);
+            UnreadableUserData.Remove(deviceKey);
             // A file containing JSON null still yields a usable empty object.
             if (File.Exists(f)) return JsonSerializer.Deserialize<UserData>(File.ReadAllText(f)) ?? new UserData();
         }
-        catch { }
+        catch { UnreadableUserData.Add(deviceKey); }
         return new UserData();
     }
 
     public static void SaveUserData(string deviceKey, UserData data)
     {
-        try { Directory.CreateDirectory(DeviceDir(deviceKey)); File.WriteAllText(UserDataFile(deviceKey), JsonSerializer.Serialize(data)); }
+        if (UnreadableUserData.Contains(deviceKey)) return;
+        // Written beside the file and then moved over it, so no load ever meets a half-written file.
+        string f = UserDataFile(deviceKey);
+        try { Directory.CreateDirectory(DeviceDir(deviceKey)); File.WriteAllText(f + ".tmp", JsonSerializer.Serialize(data)); File.Move(f + ".tmp", f, true); }
         catch { }
     }
 

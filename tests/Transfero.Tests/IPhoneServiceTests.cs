@@ -115,6 +115,26 @@ public class IPhoneServiceTests
     }
 
     [Fact]
+    public void ReadLibrary_UserDataThatCannotBeReadIsNotSavedOver()
+    {
+        string key = TestDevices.NewSerial(), favorite = $@"\DCIM\{key}.HEIC";
+        var user = new UserData();
+        user.Favorites.Add(favorite);
+        LibraryCache.SaveUserData(key, user);
+        string file = Directory.GetFiles(LibraryCache.Root, "userdata.json", SearchOption.AllDirectories)
+            .Single(f => File.ReadAllText(f).Contains(key));
+        byte[] partial = File.ReadAllBytes(file)[..^5];
+        File.WriteAllBytes(file, partial);
+
+        var loaded = LibraryCache.LoadUserData(key);
+        Assert.Empty(loaded.Favorites);
+        loaded.Favorites.Add(@"\DCIM\IMG_0002.HEIC");
+        LibraryCache.SaveUserData(key, loaded);
+
+        Assert.Equal(partial, File.ReadAllBytes(file));
+    }
+
+    [Fact]
     public void EnumerateMedia_KeepsPhotosAndVideosDatedByTheFileElseByTheFolder()
     {
         using var devices = new TestDevices();
