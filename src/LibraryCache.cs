@@ -123,7 +123,7 @@ public static class LibraryCache
     /// The hash is the first 20 hex characters of the SHA-1, which are the first 10 bytes. It is
     /// uppercase and stable across runs.
     /// </summary>
-    private static string Hash(string value)
+    internal static string Hash(string value)
         => Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(value))).Substring(0, 20);
 }
 

@@ -549,8 +549,14 @@ public partial class MainWindow : Window
         Directory.CreateDirectory(temp);
         try
         {
-            string tmp = TempFileFor(temp, item.Name);
-            // A file already downloaded under this name is opened again without another transfer.
+            // Each device file gets a folder of its own, so a video of the same name from another
+            // folder or device is never opened in its place.
+            string dir = Path.Combine(temp, LibraryCache.Hash(_svc.DeviceKey + "|" + item.DevicePath));
+            Directory.CreateDirectory(dir);
+            string tmp = TempFileFor(dir, item.Name);
+            // A file already downloaded for this item is opened again without another transfer.
+            // The download goes to a .part file that is renamed once complete, so a failed one is
+            // never taken for it.
             if (!File.Exists(tmp))
             {
                 OpenVideoBtn.IsEnabled = false;
@@ -558,7 +564,7 @@ public partial class MainWindow : Window
                 // The video transfer also pauses thumbnail reads so it is not queued behind them.
                 // The finally block resumes the queue even when the download throws.
                 PauseThumbQueue();
-                try { await Task.Run(() => _svc.DownloadToFile(item.DevicePath, tmp)); }
+                try { await Task.Run(() => { _svc.DownloadToFile(item.DevicePath, tmp + ".part"); File.Move(tmp + ".part", tmp, true); }); }
                 finally { ResumeThumbQueue(); }
             }
             PreviewStatus.Text = "";
