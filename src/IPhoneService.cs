@@ -54,10 +54,8 @@ public partial class IPhoneService : IDisposable
     // Returns whether the session was dropped since the last call, and clears the flag.
     public bool ConsumeSessionDrop()
     {
-        // Reading and clearing are not done under the gate, so a drop that happens between the two
-        // lines can be lost.
-        bool d = _sessionDropped;
-        _sessionDropped = false;
+        // Reading and clearing are one atomic exchange, so a drop on another thread is never lost.
+        bool d = Interlocked.Exchange(ref _sessionDropped, false);
         return d;
     }
 
