@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Transfero;
 
@@ -130,9 +131,10 @@ public static class LibraryCache
 public class UserData
 {
     /// <summary>
-    /// Favourites ignore case. Note that after a JSON round trip the deserialized set may not keep
-    /// this comparer.
+    /// Favourites ignore case. A load fills this set rather than replacing it, so it keeps its
+    /// comparer after a JSON round trip.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public HashSet<string> Favorites { get; set; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, List<string>> Albums { get; set; } = new Dictionary<string, List<string>>();
 }
