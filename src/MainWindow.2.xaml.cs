@@ -387,7 +387,9 @@ public partial class MainWindow : Window
     private void PreviewRetry_Click(object sender, RoutedEventArgs e)
     {
         PreviewRetryBtn.Visibility = Visibility.Collapsed;
-        _ = LoadPreviewAsync();
+        // A video's retry follows a failed download, which only OpenVideo_Click makes.
+        if (_previewIndex >= 0 && _previewIndex < _previewList.Count && _previewList[_previewIndex].IsVideo) OpenVideo_Click(sender, e);
+        else _ = LoadPreviewAsync();
     }
 
     // ---- zoom / pan ----
