@@ -636,9 +636,9 @@ namespace Transfero
                 return;
             }
 
-            // The device may have disconnected or demo mode may have started while the scan was
-            // awaited. In that case the result is discarded.
-            if (!_svc.IsConnected || _demoMode)
+            // The device may have disconnected, or demo mode or an export may have started, while
+            // the scan was awaited. In that case the result is discarded.
+            if (!_svc.IsConnected || _demoMode || _exporting)
                 return;
 
             var incomplete = _svc.LastScanIncomplete;
