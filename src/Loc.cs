@@ -38,7 +38,7 @@ namespace Transfero
         public static bool IsRtl => Lang == "ar";
 
         /// Translations per key: (en, fr, ar)
-        private static readonly Dictionary<string, (string en, string fr, string ar)> S = new() {
+        private static readonly Dictionary<string, (string en, string fr, string ar)> Strings = new() {
         { "app.name",            ("Transfero", "Transfero", "Transfero") }, { "status.waiting",      ("Waiting for device", "En attente de l'appareil", "في انتظار الجهاز") },
         { "status.connecting",   ("Connecting…", "Connexion…", "جارٍ الاتصال…") }, { "status.refreshing",   ("refreshing…", "actualisation…", "جارٍ التحديث…") },
         { "status.counts",       ("{0} photos · {1} videos", "{0} photos · {1} vidéos", "{0} صورة · {1} فيديو") }, { "status.disconnected", ("Disconnected — showing cached library", "Déconnecté — bibliothèque en cache", "غير متصل — عرض النسخة المحفوظة") },
@@ -212,7 +212,7 @@ namespace Transfero
             // Looking up an unknown key never throws; it returns the key itself. A missing
             // translation therefore shows up on screen as its raw key, for example "status.typo",
             // and is easy to spot.
-            if (!S.TryGetValue(key, out var v))
+            if (!Strings.TryGetValue(key, out var v))
             {
                 // The arguments are ignored on this path, so a missing key comes back without any
                 // substituted values.
@@ -259,7 +259,7 @@ namespace Transfero
             // the table get a resource; a resource name with no matching entry is never created or
             // cleared here.
             var res = System.Windows.Application.Current.Resources;
-            foreach (var (key, (en, fr, ar)) in S)
+            foreach (var (key, (en, fr, ar)) in Strings)
             {
                 // The same fallback rule as T applies: any language other than "fr" or "ar" gets
                 // the English text. Assigning through the indexer overwrites the previous

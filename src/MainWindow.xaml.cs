@@ -147,8 +147,8 @@ namespace Transfero
                     // The device is treated as disconnected only when this check returns false.
                     // While it still reports the device on USB, the poll returns and waits for a
                     // later reconnect attempt.
-                    bool maybeGone = await Task.Run(() => _svc.IsDevicePresentOnUsb());
-                    if (!maybeGone)
+                    bool stillOnUsb = await Task.Run(() => _svc.IsDevicePresentOnUsb());
+                    if (!stillOnUsb)
                         HandleDisconnect();
                     return;
                 }
