@@ -55,8 +55,7 @@ public partial class IPhoneService : IDisposable
     public bool ConsumeSessionDrop()
     {
         // Reading and clearing are one atomic exchange, so a drop on another thread is never lost.
-        bool d = Interlocked.Exchange(ref _sessionDropped, false);
-        return d;
+        return Interlocked.Exchange(ref _sessionDropped, false);
     }
 
     public string PreferredDeviceId { get; set; }
@@ -117,7 +116,7 @@ public partial class IPhoneService : IDisposable
             if (chosen == null) return candidates.Count > 0 ? ConnectResult.FoundButFailed : ConnectResult.NoDevice;
             _dev = chosen;
             // The preference applies to one connect only and is cleared once it has been used.
-            this.PreferredDeviceId = null;
+            PreferredDeviceId = null;
             _sessionDropped = false;
             DeviceKey = ResolveDeviceKey(chosen);
             // The cached identity is loaded before the fresh one is read, so that a generic name

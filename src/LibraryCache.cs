@@ -48,7 +48,7 @@ public static class LibraryCache
             string f = LibraryFile(deviceKey);
             // The file's write time stands in for the index time, so any Save counts, including
             // partial snapshots.
-            return File.Exists(f) ? File.GetLastWriteTime(f) : (DateTime?)null;
+            return File.Exists(f) ? File.GetLastWriteTime(f) : null;
         }
         catch { return null; }
     }

@@ -195,8 +195,7 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0, 0, 0, 6),
                 Padding = new Thickness(12, 7, 12, 7)
             };
-            string captured = name;
-            btn.Click += (_, _) => AddSelectionToAlbum(captured);
+            btn.Click += (_, _) => AddSelectionToAlbum(name);
             AlbumExistingPanel.Children.Add(btn);
         }
         FadeIn(AlbumOverlay);

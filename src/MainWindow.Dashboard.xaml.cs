@@ -155,11 +155,11 @@ public partial class MainWindow : Window
         if (total > 0)
         {
             // Used space is clamped to 0 if the device reports more free space than total.
-            ulong used = (ulong)((total > free) ? (long)(total - free) : 0);
+            ulong used = total > free ? total - free : 0;
             ulong photoPlusVideo = photoBytes + videoBytes;
             // Other is used space not accounted for by listed photos and videos. It is clamped to
             // 0 when the media sizes add up to more than used.
-            ulong other = (ulong)((used > photoPlusVideo) ? (long)(used - photoPlusVideo) : 0);
+            ulong other = used > photoPlusVideo ? used - photoPlusVideo : 0;
             int pctUsed = (int)Math.Round(100.0 * used / total);
             RingPercent.FontSize = 24; RingPercent.Text = $"{pctUsed}%";
             RingCaption.Text = FmtSize(used);
@@ -180,11 +180,10 @@ public partial class MainWindow : Window
             RingPercent.Text = shown > 0 ? FmtSize(shown) : "—";
             RingCaption.Text = shown > 0 ? Loc.T("device.mediaLabel") : "";
             StorageAvailText.Text = Loc.T("device.notReported");
-            ulong b = photoBytes + videoBytes;
             // With no reported capacity, the fractions are shares of the media found, so photos
             // plus videos fill the whole ring. When there is no media, every fraction stays 0 and
             // no arc is drawn.
-            _ringPhotosFrac = b > 0 ? (double)photoBytes / b : 0; _ringVideosFrac = b > 0 ? (double)videoBytes / b : 0; _ringOtherFrac = 0;
+            _ringPhotosFrac = shown > 0 ? (double)photoBytes / shown : 0; _ringVideosFrac = shown > 0 ? (double)videoBytes / shown : 0; _ringOtherFrac = 0;
             LegendRow("AccentBrush", Loc.T("device.photos"), FmtSize(photoBytes));
             LegendRow("PurpleBrush", Loc.T("device.videos"), FmtSize(videoBytes));
         }
@@ -251,10 +250,7 @@ public partial class MainWindow : Window
                 else
                 {
                     var switchBtn = new Button { Style = (Style)FindResource("GhostButton"), Content = Loc.T("device.switchTo"), Padding = new Thickness(14, 4, 14, 4) };
-                    // Each button's handler is bound to its own copy of the id, so every button
-                    // switches to its own row's device.
-                    string capturedId = d.Id;
-                    switchBtn.Click += (_, _) => SwitchDevice(capturedId);
+                    switchBtn.Click += (_, _) => SwitchDevice(d.Id);
                     DockPanel.SetDock(switchBtn, Dock.Right);
                     row.Children.Add(switchBtn);
                 }
