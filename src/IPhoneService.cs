@@ -339,7 +339,7 @@ public partial class IPhoneService : IDisposable
         // caller can save progress.
         var results = new List<DeviceMediaFile>();
         LastScanIncomplete = false;
-        MediaDevices.MediaDirectoryInfo root = null;
+        MediaDirectoryInfo root = null;
         // The gate is released after the root is fetched. The walk below takes the gate again for
         // each folder and does not hold it between folders.
         _gate.Wait(ct);

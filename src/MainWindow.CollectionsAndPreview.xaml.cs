@@ -190,8 +190,8 @@ public partial class MainWindow : Window
             {
                 Style = (Style)FindResource("GhostButton"),
                 Content = $"{name}  ({_userData.Albums[name].Count:N0})",
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
-                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left,
+                HorizontalAlignment = HorizontalAlignment.Stretch,
+                HorizontalContentAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(0, 0, 0, 6),
                 Padding = new Thickness(12, 7, 12, 7)
             };
@@ -400,7 +400,7 @@ public partial class MainWindow : Window
         PreviewPan.X = PreviewPan.Y = 0;
         _panning = false;
         PreviewZoomHost.ReleaseMouseCapture();
-        PreviewZoomHost.Cursor = System.Windows.Input.Cursors.Arrow;
+        PreviewZoomHost.Cursor = Cursors.Arrow;
     }
 
     private void Preview_MouseWheel(object sender, MouseWheelEventArgs e)
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
         // At 1x any leftover pan would leave the image off-centre with no way to pan it back, so
         // it is snapped to zero.
         if (_zoom <= 1.001) PreviewPan.X = PreviewPan.Y = 0;
-        PreviewZoomHost.Cursor = _zoom > 1.0 ? System.Windows.Input.Cursors.SizeAll : System.Windows.Input.Cursors.Arrow;
+        PreviewZoomHost.Cursor = _zoom > 1.0 ? Cursors.SizeAll : Cursors.Arrow;
         e.Handled = true;
     }
 

@@ -180,7 +180,7 @@ namespace Transfero
             var resources = System.Windows.Application.Current.Resources;
             void Set(string key, string hex)
             {
-                var b = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
+                var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
                 // Freezing makes each brush read-only, which lets WPF share it among all the
                 // elements that use it.
                 b.Freeze();
